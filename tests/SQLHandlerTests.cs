@@ -67,7 +67,7 @@ public class CSQLHandlerTests
 		Assert.True(objHandler.IsDbOpen("master") && objHandler.IsDbOpen());
 		// the pooled connection, taken again, starts in the database it logged in to
 		Assert.True(objHandler.MakeSQLConnection(true, "OpenDb"));
-		Assert.True(objHandler.IsDbOpen("OpenDb"));
+		Assert.True(objHandler.IsDbOpen("OpenDb") && objHandler.ExecuteQuery("delete from [T]", 0));
 	}
 
 	[Fact]

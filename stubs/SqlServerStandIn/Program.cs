@@ -84,10 +84,10 @@ public class CSqlServerStandIn
 						BulkLoad(arrMessage, objWriter);
 					}
 				}
-				catch (SqliteException objException)
+				catch (Exception objException)
 				{
 					objReply.SetLength(0);
-					Error(objWriter, objException.SqliteErrorCode, 16, objException.Message);
+					Error(objWriter, 50000, 16, objException.Message);
 				}
 				Send(objReply.ToArray());
 			}
