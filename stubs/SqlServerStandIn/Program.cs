@@ -187,10 +187,7 @@ public class CSqlServerStandIn
 		Match objMatch;
 		if ((objMatch = Regex.Match(strSql, @"^\s*create\s+database\s+\[?(\w+)", RegexOptions.IgnoreCase)).Success)
 		{
-			using (SqliteConnection objConnection = new SqliteConnection("Data Source=" + DatabaseFile(objMatch.Groups[1].Value)))
-			{
-				objConnection.Open();
-			}
+			File.AppendAllText(DatabaseFile(objMatch.Groups[1].Value), "");
 			Done(objWriter, 0, 0);
 		}
 		else if ((objMatch = Regex.Match(strSql, @"^\s*use\s+\[?(\w+)", RegexOptions.IgnoreCase)).Success)
