@@ -121,7 +121,9 @@ public class CSQLHandlerTests
 		CSQLHandler objHandler = new CSQLHandler();
 		Assert.False(objHandler.MakeSQLConnection());
 		Assert.Equal("Server name not found.", objHandler.GetlastError());
-		Assert.Equal("Login failed for user 'sa'.", Connect("wrong").GetlastError());
+		objHandler = Connect("wrong", "master");
+		Assert.Equal("Login failed for user 'sa'.", objHandler.GetlastError());
+		Assert.False(objHandler.IsDbOpen() || objHandler.IsDbOpen("master"));
 		objHandler = Connect("Secret#1");
 		Assert.False(objHandler.OpenDB(""));
 		Assert.Equal("Please specify database name.", objHandler.GetlastError());

@@ -82,7 +82,7 @@ public  bool IsDbOpen(string strDBName)
 			strDBInUse = m_objSecuritySqlConnection.Database;
 			strDBInUse = strDBInUse.ToLower();
 			strDBName = strDBName.ToLower();
-			if((m_objSecuritySqlConnection.Database != "") && (strDBInUse == strDBName))
+			if((m_objSecuritySqlConnection.State == ConnectionState.Open) && (m_objSecuritySqlConnection.Database != "") && (strDBInUse == strDBName))
 			{
 				return(true);
 			}
@@ -114,7 +114,7 @@ public  bool IsDbOpen()
 	{
 		if(m_objSecuritySqlConnection != null)
 		{
-			if(m_objSecuritySqlConnection.Database != "") 
+			if((m_objSecuritySqlConnection.State == ConnectionState.Open) && (m_objSecuritySqlConnection.Database != ""))
 			{
 				return(true);
 			}
