@@ -44,9 +44,7 @@ class CSQLHandler : IDisposable
 		}
 		catch ( Exception objException )
 		{
-			String strError = "";
-			strError = objException.Message;
-			m_strLastError = strError;
+			m_strLastError = objException.Message;
 		}
 	}
 
@@ -223,9 +221,7 @@ public  bool IsDbOpen()
 	}
 	catch(SqlException SqlExceptionDescription)
 	{
-		string strDetails;
-		strDetails = SqlExceptionDescription.Message;
-		m_strLastError = strDetails;
+		m_strLastError = SqlExceptionDescription.Message;
 		return(false);
 	}
 }
@@ -278,9 +274,7 @@ public bool OpenDB(String strDBName)
 	}
 	catch(Exception Exception)
 	{
-        string strdetails;
-      	strdetails = Exception.Message; 
-		m_strLastError = strdetails;
+		m_strLastError = Exception.Message;
 		return(false);
 	}
 	
@@ -310,9 +304,7 @@ public bool CloseConnection()
 	}
     catch(SqlException ExceptionObject)
 	{
-		string strDetails;
-        strDetails = ExceptionObject.Message;  
-		m_strLastError = strDetails;
+		m_strLastError = ExceptionObject.Message;
 		return(false);
 	}
 }
@@ -340,9 +332,7 @@ public bool ExecuteQuery( String strQuery, int nQueryTimeout )
 	}
 	catch(Exception objExceptionDetails)
 	{
-		string strDetails;
-		strDetails = objExceptionDetails.Message;
-		m_strLastError = strDetails ;
+		m_strLastError = objExceptionDetails.Message;
 		return(false);
 	}
 	return(true);
@@ -356,7 +346,6 @@ Description			:	Function for Executing SQL Command or Query
 **********************************************************************************************/
 public bool ExecuteAndReteieveSingleValue(String strQuery, ref object objVal, int nQueryTimeout)
 {
-	object objResult;
 	string strErr="";
 
 	m_strLastError = strErr;
@@ -371,11 +360,9 @@ public bool ExecuteAndReteieveSingleValue(String strQuery, ref object objVal, in
 		m_objCmd.CommandText = strQuery;
 
 		// Executing SQL Query and retrieves first row for processing
-		objResult = m_objCmd.ExecuteScalar();
-				
-		objVal = objResult;
+		objVal = m_objCmd.ExecuteScalar();
 		
-		if (objResult == null)
+		if (objVal == null)
 		{
 			objVal = new System.Object();
 		}
@@ -385,9 +372,7 @@ public bool ExecuteAndReteieveSingleValue(String strQuery, ref object objVal, in
 	}
 	catch(Exception objExceptionDetails)
 	{
-		string strDetails;
-		strDetails = objExceptionDetails.Message;
-	    m_strLastError = strDetails;
+		m_strLastError = objExceptionDetails.Message;
 		return(false);
 	}
 	return(true);
@@ -419,9 +404,7 @@ public bool ExecuteAndReteieveMultipleValue(string strQuery, ref SqlDataReader o
 	}
 	catch(Exception objExceptionDetails)
 	{
-		string strDetails;
-		strDetails = objExceptionDetails.Message;
-		m_strLastError = strDetails;
+		m_strLastError = objExceptionDetails.Message;
 		return(false);
 	}
 	return(true);
@@ -460,18 +443,15 @@ public bool SQLBulkDataInsert(DataTable dtalldata, String strTableName)
 	SqlBulkCopy objSqlBulkCopy ;
 	try
 	{
-		int nQueryTimeout;
-
 		objSqlBulkCopy = new SqlBulkCopy(m_objSecuritySqlConnection);
 
-		nQueryTimeout = m_nQueryTimeout; 
-        if (nQueryTimeout < 600)
+        if (m_nQueryTimeout < 600)
         {
 		    objSqlBulkCopy.BulkCopyTimeout = 600;
         }
         else
         {
-            objSqlBulkCopy.BulkCopyTimeout = nQueryTimeout;
+            objSqlBulkCopy.BulkCopyTimeout = m_nQueryTimeout;
         }
         
         objSqlBulkCopy.DestinationTableName = strTableName;
@@ -483,9 +463,7 @@ public bool SQLBulkDataInsert(DataTable dtalldata, String strTableName)
 	catch(Exception exceptionObject)
 	{
 		dtalldata.Clear();
-		string strDetails;
-		strDetails = exceptionObject.Message; 
-		m_strLastError = strDetails;
+		m_strLastError = exceptionObject.Message;
 		return(false); 
 	}
 }
