@@ -219,9 +219,9 @@ public  bool IsDbOpen()
 		m_objCmd.CommandTimeout = m_nQueryTimeout;
 		return(true);
 	}
-	catch(SqlException SqlExceptionDescription)
+	catch(SqlException objSqlException)
 	{
-		m_strLastError = SqlExceptionDescription.Message;
+		m_strLastError = objSqlException.Message;
 		return(false);
 	}
 }
@@ -272,9 +272,9 @@ public bool OpenDB(String strDBName)
 		m_objSecuritySqlConnection.ChangeDatabase(strDBName);  
 		return(true);
 	}
-	catch(Exception Exception)
+	catch(Exception objException)
 	{
-		m_strLastError = Exception.Message;
+		m_strLastError = objException.Message;
 		return(false);
 	}
 	
